@@ -253,6 +253,7 @@ namespace HEPlugin
           filename = fn;
           map = new Halo2.Map();
           map.Open(filename, true, false, false, false, false);
+          opened = true;
       }
 
       public string[] TagType()
@@ -664,6 +665,7 @@ namespace HEPlugin
             this.CheckForMaps.Size = new System.Drawing.Size(368, 32);
             this.CheckForMaps.TabIndex = 6;
             this.CheckForMaps.Text = "Search for shared maps in the maps folder when the plugin loads";
+            this.CheckForMaps.Click += new System.EventHandler(this.CheckForMaps_Click);
             // 
             // lblSharedLocation
             // 
@@ -744,6 +746,13 @@ namespace HEPlugin
                 //Write INI
                 WriteINI();
             }
+        }
+
+        private void CheckForMaps_Click(object sender, System.EventArgs e)
+        {
+            AutoSearchShared = CheckForMaps.Checked;
+            //Write INI
+            WriteINI();
         }
 
         private void butExtract_Click(object sender, System.EventArgs e)

@@ -119,6 +119,16 @@ namespace BitmapsTests
         }
 
         [Fact]
+        public void GetOpened_IsTrueOnceTheMapIsOpen()
+        {
+            WriteBitmaps();
+            HEPlugin.HEPlugin plugin = new HEPlugin.HEPlugin();
+            Assert.False(plugin.GetOpened());
+            plugin.OpenMap("test.map");
+            Assert.True(plugin.GetOpened());
+        }
+
+        [Fact]
         public void Preview_DecodesDxt1()
         {
             WriteBitmaps();
@@ -228,6 +238,23 @@ namespace BitmapsTests
             Assert.Equal(Color.FromArgb(0x80, 0x80, 0x80).ToArgb(), Preview(plugin).GetPixel(3, 3).ToArgb());
             Assert.Equal("shared.map", File.ReadAllLines(ini)[2]);
             Assert.Equal("shared.map", Get<Label>(plugin, "lblSharedLocation").Text);
+        }
+
+        [Fact]
+        public void SearchCheckBox_ClearedIsSavedAndStopsTheSearch()
+        {
+            WriteSharedBitmap();
+            Click(Get<CheckBox>(Load(), "CheckForMaps"));
+            string[] settings = File.ReadAllLines(ini);
+            Assert.Equal("False", settings[1]);
+
+            // The saved path names no file, and shared.map beside the map is no longer looked for.
+            settings[2] = "missing/shared.map";
+            File.WriteAllLines(ini, settings);
+            HEPlugin.HEPlugin plugin = Load();
+            Assert.Equal("Error: shared.map not found", Get<Label>(plugin, "lblError").Text);
+            Assert.Null(Preview(plugin));
+            Assert.Equal("missing/shared.map", File.ReadAllLines(ini)[2]);
         }
 
         [Fact]
