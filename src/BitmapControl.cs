@@ -152,8 +152,19 @@ namespace HEPlugin
                     case BitmFormat.A1R5G5B5:
                     case BitmFormat.A4R4G4B4:
                         b.SwizData(ref data, 16);
-                        preview_data = data;
-                        
+                        // Widens each pixel to B, G, R, A: the shift and bit count of each.
+                        int[] bits = (b.Format == BitmFormat.R5G6B5) ? new int[] { 0, 5, 5, 6, 11, 5, 0, 0 }
+                            : (b.Format == BitmFormat.A1R5G5B5) ? new int[] { 0, 5, 5, 5, 10, 5, 15, 1 }
+                            : new int[] { 0, 4, 4, 4, 8, 4, 12, 4 };
+                        for (int p = 0; p < data.Length / 2 && p < wid * hgt; p++)
+                        {
+                            int c = BitConverter.ToUInt16(data, p * 2);
+                            for (int ch = 0; ch < 4; ch++)
+                            {
+                                int max = (1 << bits[ch * 2 + 1]) - 1;
+                                preview_data[p * 4 + ch] = (byte)((max == 0) ? 255 : ((c >> bits[ch * 2]) & max) * 255 / max);
+                            }
+                        }
                         break;
                     case BitmFormat.A8:
                     case BitmFormat.A8B:
@@ -181,6 +192,7 @@ namespace HEPlugin
                     Buffer.BlockCopy(preview_data, 0, padded, 0, preview_data.Length);
                     preview_data = padded;
                 }
+                if (bitmap != null) { bitmap.Dispose(); }
                 Marshal.FreeHGlobal(ptr);
                 ptr = Marshal.AllocHGlobal(sz);
                 CopyMemory(ptr, preview_data, sz);
@@ -205,9 +217,9 @@ namespace HEPlugin
 
             lblError.Text = errstr;
 
-            if (draw) { preview = 0; }
-            else if (!draw) { preview = 2; }
-            else if (error) { preview = 1; }
+            if (error) { preview = 1; }
+            else if (draw) { preview = 0; }
+            else { preview = 2; }
 
             return preview;
         }
@@ -323,7 +335,7 @@ namespace HEPlugin
         uint[] sizes;
 
         uint objectID;
-        int detailcount = 0;
+        int detailcount = 6;
 
         public BitmMetaBlock() { }
 
@@ -360,7 +372,7 @@ namespace HEPlugin
                 offsets[a] = br.ReadUInt32();
 
                 // Set detailcount
-                if ((offsets[a] == 0xFFFFFFFF) && (detailcount == 0))
+                if ((offsets[a] == 0xFFFFFFFF) && (detailcount == 6))
                     detailcount = a;
             }
 
@@ -402,7 +414,7 @@ namespace HEPlugin
 
             // sets linear
             if ((flags & 0x8) != 0)			// DDSD_PITCH
-                linear = (uint)(this.width * (bitcount / 8));
+                linear = (uint)((this.width >> detail) * (bitcount / 8));
             else if ((flags & 0x80000) != 0)	// DDSD_LINEARSIZE
                 linear = this.sizes[detail];
 
@@ -536,20 +548,20 @@ namespace HEPlugin
             // if it's null, this bitmap was filled up with crap.
             if (sizes[detail] == 0) return;
 
+            byte[] data = Data(ref inRead, detail);
             FileStream outs = new FileStream(path + "." + block + "." + detail + ".dds", System.IO.FileMode.Create);
             BinaryWriter outdds = new BinaryWriter(outs);
             WriteDDSHeader(ref outdds, detail);
-            byte[] data = Data(ref inRead, detail);
 
             // if it's not unswizzled, we need to swizzle.
             if ((flags & 0x10) == 0)
             {
                 if (format == 0x06 || format == 0x08 || format == 0x09)
-                    SwizData(ref data, 16); // 16-bit
+                    SwizData(ref data, 16, detail); // 16-bit
                 else if (format == 0x0B || format == 0x0A)
-                    SwizData(ref data, 32); // 32-bit
+                    SwizData(ref data, 32, detail); // 32-bit
                 else if (format == 0x11 || format == 0x12)
-                    SwizData(ref data, 8); // 8-bit
+                    SwizData(ref data, 8, detail); // 8-bit
             }
             outdds.Write(data);
             outdds.Close();
@@ -567,11 +579,14 @@ namespace HEPlugin
         }
 
 
-        // This function unswizzles data. If it fails, the original data is restored.
+        // This function unswizzles the data of one detail level, whose sides are halved detail
+        // times; linear data is left as it is. If it fails, the original data is restored.
         // bitcount can be 8, 16 or 32.
-        public void SwizData(ref byte[] data, uint bitCount)
+        public void SwizData(ref byte[] data, uint bitCount, short detail = 0)
         {
+            if ((flags & 0x10) != 0) return;
             byte[] backup = (byte[])data.Clone();
+            int levelWidth = Math.Max(1, this.width >> detail), levelHeight = Math.Max(1, this.height >> detail);
 
             try
             {
@@ -580,14 +595,14 @@ namespace HEPlugin
                 // swizzled pixel location = unswizzled pixel location * bitCount / 8
 
                 // first, seek to an unswizzled pixel
-                Swizzle sz = new Swizzle(width, height, depth);
+                Swizzle sz = new Swizzle(levelWidth, levelHeight, depth);
                 byte[] unswizzled = new byte[data.Length];
                 
-                for (ushort x = 0; x < this.width; x++)
+                for (ushort x = 0; x < levelWidth; x++)
                 {
-                    for (int y = 0; y < this.height; y++)
+                    for (int y = 0; y < levelHeight; y++)
                     {
-                        uint defaultPos = (uint)(y * this.width + x) * (bitCount / 8);
+                        uint defaultPos = (uint)(y * levelWidth + x) * (bitCount / 8);
                         uint swizPos = sz.Swiz(x, y, -1) * (bitCount / 8);
 
                         // Copy to the new buffer.

@@ -45,6 +45,12 @@ namespace BitmapsTests
             return Bytes(pixels * 4, i => (byte)(i % 4 == 0 ? i / 4 : i % 4 == 3 ? 255 : 0x40));
         }
 
+        // R5G6B5 pixels of pure green.
+        static byte[] Green(int pixels)
+        {
+            return Bytes(pixels * 2, i => (byte)(i % 2 == 0 ? 0xE0 : 0x07));
+        }
+
         // 8x8 DXT1 whose four 4x4 blocks are red, green, blue and white.
         static byte[] Quadrants()
         {
@@ -63,6 +69,7 @@ namespace BitmapsTests
                 .Add(8, 8, BitmFormat.A8R8G8B8, 0x10, TestMap.Local, Numbered(64))
                 .Add(8, 8, BitmFormat.A8, 0, TestMap.Local, new byte[64])
                 .Add(8, 8, BitmFormat.Y8, 0, TestMap.Local, new byte[64])
+                .Add(8, 8, BitmFormat.R5G6B5, 0, TestMap.Local, Green(64), Green(16), Green(4), Green(1), Green(1), Green(1))
                 .Write("test.map");
         }
 
@@ -111,6 +118,9 @@ namespace BitmapsTests
             TreeView tree = Get<TreeView>(plugin, "blocksLV");
             Assert.Equal(new[] { "Bitmap 1 - 16x16 (2)", "Bitmap 2 - 8x8 (1)" }, new[] { tree.Nodes[0].Text, tree.Nodes[1].Text });
             Assert.Equal(new[] { "Submap 1", "Submap 2" }, new[] { tree.Nodes[0].Nodes[0].Text, tree.Nodes[0].Nodes[1].Text });
+            // A block that uses all six LODs.
+            Assert.Equal("Bitmap 6 - 8x8 (6)", tree.Nodes[5].Text);
+            Assert.Equal(6, tree.Nodes[5].Nodes.Count);
             Assert.Same(tree.Nodes[0], tree.SelectedNode);
             Assert.Equal("Format: A8R8G8B8", Get<Label>(plugin, "lblInfoFormat").Text);
             Assert.Equal("Location: Local", Get<Label>(plugin, "lblInfoLocation").Text);
@@ -147,7 +157,8 @@ namespace BitmapsTests
         public void Preview_UnswizzlesA8R8G8B8()
         {
             WriteBitmaps();
-            Bitmap image = Preview(Load());
+            HEPlugin.HEPlugin plugin = Load();
+            Bitmap image = Preview(plugin);
 
             // Stored index of (x, y): their bits interleaved from the lowest, x's first.
             Assert.Equal(1, image.GetPixel(1, 0).B);
@@ -155,6 +166,19 @@ namespace BitmapsTests
             Assert.Equal(16, image.GetPixel(4, 0).B);
             Assert.Equal(39, image.GetPixel(3, 5).B);
             Assert.Equal(255, image.GetPixel(15, 15).B);
+
+            // A linear bitmap (flag 0x10) is shown as stored.
+            Select(plugin, 2);
+            Assert.Equal(8, Preview(plugin).GetPixel(0, 1).B);
+        }
+
+        [Fact]
+        public void Preview_Widens16BitPixels()
+        {
+            WriteBitmaps();
+            HEPlugin.HEPlugin plugin = Load();
+            Select(plugin, 5);
+            Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), Preview(plugin).GetPixel(5, 6).ToArgb());
         }
 
         [Fact]
@@ -189,7 +213,8 @@ namespace BitmapsTests
 
             plugin.bitmstuff.bitm.MakeBitm(path, 0, 1);
             dds = File.ReadAllBytes(path + ".0.1.dds");
-            Assert.Equal(new[] { 8, 8 }, new[] { BitConverter.ToInt32(dds, 12), BitConverter.ToInt32(dds, 16) });
+            Assert.Equal(new[] { 8, 8, 32 }, new[] { BitConverter.ToInt32(dds, 12), BitConverter.ToInt32(dds, 16), BitConverter.ToInt32(dds, 20) });
+            Assert.Equal(2, dds[128 + (1 * 8 + 0) * 4]); // (0, 1) of the submap unswizzled
 
             plugin.bitmstuff.bitm.MakeBitm(path, 1, 0);
             Assert.Equal("DXT1", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path + ".1.0.dds"), 84, 4));
@@ -206,7 +231,8 @@ namespace BitmapsTests
             string path = Path.Combine(folder, "all");
             Load().bitmstuff.bitm.MakeBitm(path, 0);
 
-            Assert.Equal(new[] { "all.0.0.dds", "all.0.1.dds", "all.1.0.dds", "all.2.0.dds", "all.3.0.dds", "all.4.0.dds" },
+            Assert.Equal(new[] { "all.0.0.dds", "all.0.1.dds", "all.1.0.dds", "all.2.0.dds", "all.3.0.dds", "all.4.0.dds",
+                "all.5.0.dds", "all.5.1.dds", "all.5.2.dds", "all.5.3.dds", "all.5.4.dds", "all.5.5.dds" },
                 Directory.GetFiles(folder, "all.*").Select(Path.GetFileName).OrderBy(f => f));
         }
 
