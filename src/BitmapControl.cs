@@ -393,34 +393,34 @@ namespace HEPlugin
 
             // First do the DDS_HEADER
             // DDSD_CAPS | DDSD_HEIGHT | DDSD_WIDTH | DDSD_PIXELFORMAT | (DDSD_PITCH | DDSD_LINEARSIZE)
-            flags |= 0x1;       // Always present
-            flags |= 0x1000;    // Always present
-            flags |= 0x4;       // Always present
-            flags |= 0x2;       // Always present
+            flags |= (uint)DdsEnum.DDSD_CAPS;                 // Always present
+            flags |= (uint)DdsEnum.DDSD_PIXELFORMAT;          // Always present
+            flags |= (uint)DdsEnum.DDSD_WIDTH;                // Always present
+            flags |= (uint)DdsEnum.DDSD_HEIGHT;               // Always present
 
             // Pitch and linear are mutually exclusive
-            if ((format == 0xE) || (format == 0xF) || (format == 0x10))
-                flags |= 0x00080000; // DDSD_LINEARSIZE
+            if ((Format == BitmFormat.DXT1) || (Format == BitmFormat.DXT2AND3) || (Format == BitmFormat.DXT4AND5))
+                flags |= (uint)DdsEnum.DDSD_LINEARSIZE;
             else
-                flags |= 0x8; // DDSD_PITCH
+                flags |= (uint)DdsEnum.DDSD_PITCH;
 
             // Bits per pixel
-            if (format == 0x6 || format == 0x8 || format == 0x9)
+            if (Format == BitmFormat.R5G6B5 || Format == BitmFormat.A1R5G5B5 || Format == BitmFormat.A4R4G4B4)
                 bitcount = 16;
-            else if (format == 0xB || format == 0xA)
+            else if (Format == BitmFormat.A8R8G8B8 || Format == BitmFormat.X8R8G8B8)
                 bitcount = 32;
-            else if (format == 0x11 || format == 0x12) // Bumpmapping textures
+            else if (Format == BitmFormat.A8 || Format == BitmFormat.A8B) // Bumpmapping textures
                 bitcount = 8;
 
             // sets linear
-            if ((flags & 0x8) != 0)			// DDSD_PITCH
+            if ((flags & (uint)DdsEnum.DDSD_PITCH) != 0)
                 linear = (uint)((this.width >> detail) * (bitcount / 8));
-            else if ((flags & 0x80000) != 0)	// DDSD_LINEARSIZE
+            else if ((flags & (uint)DdsEnum.DDSD_LINEARSIZE) != 0)
                 linear = this.sizes[detail];
 
             // If we have texture mapping w/e
             if (this.mipmaps > 0)
-                flags |= 0x20000;	// DDSD_MIPMAPCOUNT
+                flags |= (uint)DdsEnum.DDSD_MIPMAPCOUNT;
 
             outdds.Write(0x20534444);
             outdds.Write((uint)0x0000007C);
@@ -437,67 +437,67 @@ namespace HEPlugin
             uint format2 = 0, fourcc = 0;
 
             // Do the FourCC!@
-            if (this.format == 0x0E)
+            if (this.Format == BitmFormat.DXT1)
             {
                 fourcc = 0x31545844;
-                format2 |= 0x00000004;
+                format2 |= (uint)DdsEnum.DDPF_FOURCC;
             }
-            else if (this.format == 0x0F)
+            else if (this.Format == BitmFormat.DXT2AND3)
             {
                 fourcc = 0x33545844;
-                format2 |= 0x00000004;
+                format2 |= (uint)DdsEnum.DDPF_FOURCC;
             }
-            else if (this.format == 0x10)
+            else if (this.Format == BitmFormat.DXT4AND5)
             {
                 fourcc = 0x34545844;
-                format2 |= 0x00000004;
+                format2 |= (uint)DdsEnum.DDPF_FOURCC;
             }
-            else if (this.format == 0x11 || this.format == 0x12)
+            else if (this.Format == BitmFormat.A8 || this.Format == BitmFormat.A8B)
             {
-                format2 |= (uint)(0x00000002);
+                format2 |= (uint)DdsEnum.DDPF_ALPHA;
             }
             else 
             {
-                format2 |= (uint)(0x00000040);
+                format2 |= (uint)DdsEnum.DDPF_RGB;
             }
                
-            if (this.format == 0x08 || this.format == 0x09 || this.format == 0x0B || this.format == 0x0A)
-                format2 |= 0x00000001;
+            if (this.Format == BitmFormat.A1R5G5B5 || this.Format == BitmFormat.A4R4G4B4 || this.Format == BitmFormat.A8R8G8B8 || this.Format == BitmFormat.X8R8G8B8)
+                format2 |= (uint)DdsEnum.DDPF_ALPHAPIXELS;
 
             uint rmask = 0;
             uint gmask = 0;
             uint bmask = 0;
             uint amask = 0;
 
-            if (this.format == 0x06) // 5/6/5
+            if (this.Format == BitmFormat.R5G6B5) // 5/6/5
             {
                 rmask = 0xF800;
                 gmask = 0x7E0;
                 bmask = 0x1F;
                 amask = 0x0;
             }
-            else if (this.format == 0x08)
+            else if (this.Format == BitmFormat.A1R5G5B5)
             { // A1 R5 G5 B5
                 rmask = 0x7C00;
                 gmask = 0x3E0;
                 bmask = 0x1F;
                 amask = 0x8000;
             }
-            else if (this.format == 0x09)
+            else if (this.Format == BitmFormat.A4R4G4B4)
             { // A4 R4 G4 B4
                 rmask = 0x0F00;
                 gmask = 0x00F0;
                 bmask = 0x0F;
                 amask = 0xF000;
             }
-            else if (this.format == 0x0A)
+            else if (this.Format == BitmFormat.X8R8G8B8)
             { // X8 R8 G8 B8
                 rmask = 0x00FF0000;
                 gmask = 0x0000FF00;
                 bmask = 0x000000FF;
                 amask = 0xFF000000;
             }
-            else if (this.format == 0x0B)
+            else if (this.Format == BitmFormat.A8R8G8B8)
             {	// A8 R8 G8 B8
                 rmask = 0x00FF0000;
                 gmask = 0x0000FF00;
@@ -522,11 +522,11 @@ namespace HEPlugin
             outdds.Write(amask); // Alpha Bit Mask
 
             uint surface = 0;
-            surface |= 0x00001000;
+            surface |= (uint)DdsEnum.DDSCAPS_TEXTURE;
             if (mipmaps != 0)
             {
-                surface |= 0x00400000;
-                surface |= 0x00000008;
+                surface |= (uint)DdsEnum.DDSCAPS_MIPMAP;
+                surface |= (uint)DdsEnum.DDSCAPS_COMPLEX;
             }
             outdds.Write(surface); // AAAAAHH! More flags!
 
@@ -554,13 +554,13 @@ namespace HEPlugin
             WriteDDSHeader(ref outdds, detail);
 
             // if it's not unswizzled, we need to swizzle.
-            if ((flags & 0x10) == 0)
+            if ((flags & (ushort)BitmType.BITM_FLAG_LINEAR) == 0)
             {
-                if (format == 0x06 || format == 0x08 || format == 0x09)
+                if (Format == BitmFormat.R5G6B5 || Format == BitmFormat.A1R5G5B5 || Format == BitmFormat.A4R4G4B4)
                     SwizData(ref data, 16, detail); // 16-bit
-                else if (format == 0x0B || format == 0x0A)
+                else if (Format == BitmFormat.A8R8G8B8 || Format == BitmFormat.X8R8G8B8)
                     SwizData(ref data, 32, detail); // 32-bit
-                else if (format == 0x11 || format == 0x12)
+                else if (Format == BitmFormat.A8 || Format == BitmFormat.A8B)
                     SwizData(ref data, 8, detail); // 8-bit
             }
             outdds.Write(data);
@@ -584,7 +584,7 @@ namespace HEPlugin
         // bitcount can be 8, 16 or 32.
         public void SwizData(ref byte[] data, uint bitCount, short detail = 0)
         {
-            if ((flags & 0x10) != 0) return;
+            if ((flags & (ushort)BitmType.BITM_FLAG_LINEAR) != 0) return;
             byte[] backup = (byte[])data.Clone();
             int levelWidth = Math.Max(1, this.width >> detail), levelHeight = Math.Max(1, this.height >> detail);
 
