@@ -307,7 +307,7 @@ namespace HEPlugin
 
         // Detail is 0-5, Always Max(0)
         public int DataSize(int block, int detail) {
-            return (int)(Blocks[block].Sizes[detail]);
+            return (int)Blocks[block].Sizes[detail];
         }
 
         public BitmMetaBlock[] Blocks { get { return blocks; } }
@@ -368,7 +368,6 @@ namespace HEPlugin
             offsets = new uint[6];
             for (int a = 0; a < 6; a++)
             {
-                offsets[a] = 0;
                 offsets[a] = br.ReadUInt32();
 
                 // Set detailcount
@@ -380,8 +379,7 @@ namespace HEPlugin
             sizes = new uint[detailcount];
             for (int a = 0; a < detailcount; a++)
             {
-                sizes[a] = 0;
-                sizes[a] = (br.ReadUInt32() & 0xFFFFFFF);
+                sizes[a] = br.ReadUInt32() & 0xFFFFFFF;
             }
 
             objectID = br.ReadUInt32();
@@ -424,10 +422,10 @@ namespace HEPlugin
 
             outdds.Write(0x20534444);
             outdds.Write((uint)0x0000007C);
-            outdds.Write((uint)flags);
+            outdds.Write(flags);
             outdds.Write((uint)(this.height / Math.Pow(2, detail)));
             outdds.Write((uint)(this.width / Math.Pow(2, detail)));
-            outdds.Write((uint)linear);
+            outdds.Write(linear);
             outdds.Write((uint)0x00000000);
             outdds.Write((uint)this.mipmaps);
             for (int a = 0; a < 11; a++) // Write a bunch of zeros for reserved1
@@ -575,7 +573,7 @@ namespace HEPlugin
 
         public long Offset(int detail)
         {
-            return (long)(offsets[detail] & 0x3FFFFFFFu); // The upper two bits specify the location, mask.
+            return offsets[detail] & 0x3FFFFFFFu; // The upper two bits specify the location, mask.
         }
 
 
@@ -623,8 +621,7 @@ namespace HEPlugin
 
 		public string Text(int block)
         {
-            int a = block + 1;
-            return "Bitmap " + a + " - " + Dimension + " (" + DetailCount + ")";
+            return "Bitmap " + (block + 1) + " - " + Dimension + " (" + DetailCount + ")";
 		}
 
         public ushort Width { get { return width; } set { width = value; } }

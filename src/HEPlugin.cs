@@ -97,7 +97,7 @@ namespace HEPlugin
       public bool LoadTag(int itemNumber)
       {
           lblVersion.Text = version;
-          curTag = (itemNumber);
+          curTag = itemNumber;
 
           // The settings file is read only when its first line matches the current version string.
           // Otherwise the defaults stay in place and the file is rewritten by WriteINI further
