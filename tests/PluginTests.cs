@@ -10,7 +10,7 @@ using Xunit;
 namespace BitmapsTests
 {
     /// <summary>
-    /// The jobs, through the plug-in as the host joins it: OpenMap, LoadTag, then its controls.
+    /// What the plug-in does, used as the host uses it: OpenMap, LoadTag, then its controls.
     /// They share the working folder and the settings file, so they run one at a time.
     /// </summary>
     public class PluginTests : IDisposable
@@ -20,7 +20,7 @@ namespace BitmapsTests
 
         public PluginTests()
         {
-            // The plug-in looks for shared maps in the working folder (PROJECT.md).
+            // The plug-in looks for shared maps in the working folder.
             Directory.CreateDirectory(folder);
             Directory.CreateDirectory(Application.StartupPath + "/plugins");
             File.Delete(ini);

@@ -6,7 +6,7 @@ using HEPlugin;
 namespace BitmapsTests
 {
     /// <summary>
-    /// Writes a small Xbox Halo 2 map in the layout of ../shared/PROJECT.md: the header, the
+    /// Writes a small Xbox Halo 2 map: the header, the
     /// pixels from offset 2048, the tag names, the index, then the meta of two tags, a scenario
     /// and the bitm tag (tag index 1) with the blocks added. The same pixels written as shared.map
     /// serve the blocks whose LODs lie there.
