@@ -432,35 +432,35 @@ namespace HEPlugin
                 outdds.Write((uint)0x00000000);
 
             // DDS_PIXELFORMAT = Pixel formats - DXTN and ARGB8,16,.. textures
-            uint format2 = 0, fourcc = 0;
+            uint pixelFlags = 0, fourcc = 0;
 
             // Do the FourCC!@
             if (this.Format == BitmFormat.DXT1)
             {
                 fourcc = 0x31545844;
-                format2 |= (uint)DdsEnum.DDPF_FOURCC;
+                pixelFlags |= (uint)DdsEnum.DDPF_FOURCC;
             }
             else if (this.Format == BitmFormat.DXT2AND3)
             {
                 fourcc = 0x33545844;
-                format2 |= (uint)DdsEnum.DDPF_FOURCC;
+                pixelFlags |= (uint)DdsEnum.DDPF_FOURCC;
             }
             else if (this.Format == BitmFormat.DXT4AND5)
             {
                 fourcc = 0x34545844;
-                format2 |= (uint)DdsEnum.DDPF_FOURCC;
+                pixelFlags |= (uint)DdsEnum.DDPF_FOURCC;
             }
             else if (this.Format == BitmFormat.A8 || this.Format == BitmFormat.A8B)
             {
-                format2 |= (uint)DdsEnum.DDPF_ALPHA;
+                pixelFlags |= (uint)DdsEnum.DDPF_ALPHA;
             }
             else 
             {
-                format2 |= (uint)DdsEnum.DDPF_RGB;
+                pixelFlags |= (uint)DdsEnum.DDPF_RGB;
             }
                
             if (this.Format == BitmFormat.A1R5G5B5 || this.Format == BitmFormat.A4R4G4B4 || this.Format == BitmFormat.A8R8G8B8 || this.Format == BitmFormat.X8R8G8B8)
-                format2 |= (uint)DdsEnum.DDPF_ALPHAPIXELS;
+                pixelFlags |= (uint)DdsEnum.DDPF_ALPHAPIXELS;
 
             uint rmask = 0;
             uint gmask = 0;
@@ -511,7 +511,7 @@ namespace HEPlugin
             }
 
             outdds.Write(32); // Size - space includes this value 
-            outdds.Write(format2); // Flags  
+            outdds.Write(pixelFlags); // Flags  
             outdds.Write(fourcc); // Format
             outdds.Write(bitcount); // Colour Count
             outdds.Write(rmask); // Red Bit Mask
